@@ -74,19 +74,19 @@ namespace JavaPOSInstaller
             InstallInfo.Create(Context.Parameters["tdir"], Context.Parameters["cdir"], InstallMode.Install);
 
             SetupPOSIni ini = new SetupPOSIni();
-            SettingInfoXml slotValueNames = new SettingInfoXml ();
+            SettingInfoXml settingInfoXml = new SettingInfoXml();
             // The ini file is written only when none exists, so an existing one is left as it is.
             if (! ini.Exists)
             {
                 ini.WriteToDestination();
             }
 
-            slotValueNames.WriteToDestination(stateSaver);
+            settingInfoXml.WriteToDestination(stateSaver);
 
             // Every file recorded here is deleted by Uninstall. The three files under progData are
             // recorded even though this method does not write them.
             InstallInfo.Get.AddCopiedFile(ini.DstFile);
-            InstallInfo.Get.AddCopiedFile(slotValueNames.DstFile);
+            InstallInfo.Get.AddCopiedFile(settingInfoXml.DstFile);
 
             string progData = GetProgramData() + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\";
             InstallInfo.Get.AddCopiedFile(progData + "RegSettings.xml");
