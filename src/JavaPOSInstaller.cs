@@ -101,8 +101,6 @@ namespace JavaPOSInstaller
             // becomes "C:\Windows;C:\Inst".
             Microsoft.Win32.Registry.SetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment", "Path", libPath + ";" + instPath);
 
-            string curLibPath = (string) Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment", "Path", null);
-
             // This must come last so the full list is stored in stateSaver and reaches Uninstall
             // through savedState.
             InstallInfo.Get.SaveCopiedFiles(stateSaver);
