@@ -117,26 +117,26 @@ namespace JavaPOSInstaller
 
             InstallInfo.Get.DeleteFiles();
 
-            string localApp = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             
             // Delete temporal files
             try
             {
-                File.Delete(localApp + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\jpos.xml");
+                File.Delete(programFiles + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\jpos.xml");
             }
             catch (Exception)
             {
             }
             try
             {
-                File.Delete(localApp + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\SetupPOS\\jpos.xml");
+                File.Delete(programFiles + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\SetupPOS\\jpos.xml");
             }
             catch (Exception)
             {
             }
             try
             {
-                File.Delete(localApp + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\SetupPOS\\SetupPOS.exe");
+                File.Delete(programFiles + "\\MIVOLIX\\UPOSDriverForFiscal\\JavaPOS\\SetupPOS\\SetupPOS.exe");
             }
             catch (Exception)
             {
