@@ -172,31 +172,31 @@ namespace JavaPOSInstaller
             //
             InitializeComponent();
 
-            string JREPath = null;
+            string javaHome = null;
             
             // CurrentVersion names the subkey that holds JavaHome. The JDK key is tried only when
             // the JRE key yields no path.
             string sJREInstalled = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Runtime Environment", "CurrentVersion", null);
             if (sJREInstalled != null)
             {
-                JREPath = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Runtime Environment\\" + sJREInstalled, "JavaHome", null);
+                javaHome = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Runtime Environment\\" + sJREInstalled, "JavaHome", null);
             }
 
-            if (JREPath == null)
+            if (javaHome == null)
             {
                 string sJDKInstalled = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Development Kit", "CurrentVersion", null);
                 if (sJDKInstalled != null)
                 {
-                    JREPath = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Development Kit\\" + sJDKInstalled, "JavaHome", null);
+                    javaHome = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\JavaSoft\\Java Development Kit\\" + sJDKInstalled, "JavaHome", null);
                 }
             }
 
-            if (JREPath != null)
+            if (javaHome != null)
             {
                 lblDetectionResult.Text = "The following JRE was detected by setup:\n\n" +
-                    JREPath +
+                    javaHome +
                     "\n\nYou can choose another JRE if you do not want to use the default JRE.";
-                txtJREPath.Text = JREPath;
+                txtJREPath.Text = javaHome;
                 // The prefilled path is checked right away, so OK can be enabled without the user
                 // editing the text.
                 CheckJRE();
